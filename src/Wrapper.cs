@@ -942,9 +942,9 @@ namespace Jallavia.Hardware.InnoSpec {
             const Int32 pollingIntervalInMs = 100;
 
             var frames =  _capturedFrames;
-            // The timeout is taken once when the loop starts. Frame-rate changes made during a
-            // capture do not affect it.
-            var frameTimeOut = Math.Ceiling(GetFrameRate() * timeOutInMs);
+            // The timeout is taken once when the loop starts: 100 frame periods, 4,000 ms at 25
+            // frames/s. Frame-rate changes made during a capture do not affect it.
+            var frameTimeOut = Math.Ceiling(timeOutInMs / GetFrameRate());
             var now = DateTime.Now;
 
             while (_camera.IsCapturing()) {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Utilities;
 using Jallavia.Hardware.InnoSpec;
@@ -169,6 +170,24 @@ namespace Jallavia.Hardware.InnoSpec.Tests
       finally
       {
         unsetenv("GBFPA_SC");
+      }
+    }
+
+    [Fact]
+    public void WatchdogStopsACaptureWhoseFramesStalled()
+    {
+      setenv("GBFPA_FRAMES", "2", 1);
+      try
+      {
+        using var camera = Connect();
+        var frames = new FrameCollector(camera, 0);
+        var capture = Task.Run(camera.StartCapture);
+        Assert.True(capture.Wait(TimeSpan.FromSeconds(15)));
+        Assert.Equal(new uint[] { 1, 2 }, frames.Numbers.Distinct());
+      }
+      finally
+      {
+        unsetenv("GBFPA_FRAMES");
       }
     }
 

@@ -3,7 +3,8 @@
  * codes, and simulates one camera a connection. The camera is described at connect by the
  * optional environment variables GBFPA_ROI ("left top width height"), GBFPA_WL and GBFPA_SC (the
  * wavelength and smile coefficients "I C1 C2 C3"; an empty GBFPA_SC gives none) and GBFPA_TEMP
- * (sensor temperature in degrees Celsius). */
+ * (sensor temperature in degrees Celsius) and GBFPA_FRAMES (how many frames a stream sends before the
+ * camera goes quiet, as one whose link has dropped; default no limit). */
 #include <math.h>
 #include <pthread.h>
 #include <stdbool.h>
@@ -80,6 +81,7 @@ typedef struct {
   int32_t Registers[End];
   double Exposure; /* ms */
   float Temperature;
+  uint32_t Frames; /* 0: no limit */
   tstGBInfo Info;
 } tstGBControl;
 
@@ -155,9 +157,10 @@ static void* StreamImages(void* arg) {
   tstGBControl* control = stream->Control;
   uint16_t* pixels = NULL;
   pthread_mutex_lock(&Lock);
+  uint32_t limit = stream->Count ? stream->Count : control->Frames;
   for (uint32_t n = 1;; n++) {
     double frameTime = control->Exposure + DEAD_TIME_MS;
-    if (stream->Count && n > stream->Count) {
+    if (limit && n > limit) {
       Wait(stream, -1);
       break;
     }
@@ -216,6 +219,8 @@ void* GBAutoConnectControlF(int32_t* Port, const char* FSPath, const char* MPPat
   ReadCoefficients("GBFPA_SC", "10.5 0.002 0 0", control->Info.SC);
   const char* temperature = getenv("GBFPA_TEMP");
   control->Temperature = temperature ? strtof(temperature, NULL) : 20;
+  const char* frames = getenv("GBFPA_FRAMES");
+  control->Frames = frames ? strtoul(frames, NULL, 10) : 0;
   control->Exposure = 10;
   pthread_mutex_lock(&Lock);
   control->Magic = CONTROL_MAGIC;
@@ -334,7 +339,7 @@ teGBError GBSetPostProcessing(void* SHnd, void* CHnd, tstGBPostProcessing PostPr
 }
 
 /* Streams from a thread of its own, one image each max(Delay, exposure + dead time) ms; a Count
- * of 0 streams until GBAbortGetImages, else the camera goes quiet after Count images. */
+ * of 0 streams until GBAbortGetImages, else (or after GBFPA_FRAMES) the camera goes quiet. */
 teGBError GBGetImages(void* SHnd, uint32_t Count, uint32_t Delay, uint32_t Averaging, delImgCB ImgCB) {
   pthread_mutex_lock(&Lock);
   tstGBStream* stream = Stream(SHnd);
