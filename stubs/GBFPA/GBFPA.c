@@ -159,11 +159,11 @@ static void* StreamImages(void* arg) {
   pthread_mutex_lock(&Lock);
   uint32_t limit = stream->Count ? stream->Count : control->Frames;
   for (uint32_t n = 1;; n++) {
-    double frameTime = control->Exposure + DEAD_TIME_MS;
     if (limit && n > limit) {
       Wait(stream, -1);
       break;
     }
+    double frameTime = control->Exposure + DEAD_TIME_MS;
     if (!Wait(stream, stream->Delay > frameTime ? stream->Delay : frameTime)) {
       break;
     }
