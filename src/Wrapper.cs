@@ -1040,21 +1040,7 @@ namespace Jallavia.Hardware.InnoSpec {
         /// </summary>
         internal List<Single> WavelengthCoefficients {
             get {
-                const Int32 n = 4;
-                var wavelengthCoefficients = new List<Single>(n);
-                // SetCount sizes the list so the span can be written in place. The span is used
-                // before any other change to the list.
-                CollectionsMarshal.SetCount(wavelengthCoefficients, n);
-                var span = CollectionsMarshal.AsSpan(wavelengthCoefficients);
-                var index = 0;
-                span[index] = _camInfo.WL_I.Value;
-                ++index;
-                span[index] = _camInfo.WL_C1.Value;
-                ++index;
-                span[index] = _camInfo.WL_C2.Value;
-                ++index;
-                span[index] = _camInfo.WL_C3.Value;
-                return wavelengthCoefficients;
+                return new List<Single> { _camInfo.WL_I.Value, _camInfo.WL_C1.Value, _camInfo.WL_C2.Value, _camInfo.WL_C3.Value };
             }
         }
     }
