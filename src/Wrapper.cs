@@ -681,10 +681,10 @@ namespace Jallavia.Hardware.InnoSpec {
         }
 
         private void InitControl(String missingPixelsFilePath) {
-            Int32 singlePort = -1; // Autodetect serial port
+            Int32 port = -1; // Autodetect serial port
             // Port -1 asks the library to search for the port itself. The empty string is passed
             // as the FS path argument.
-            _hndControl = NativeMethods.GBAutoConnectControlF(ref singlePort, "", missingPixelsFilePath);
+            _hndControl = NativeMethods.GBAutoConnectControlF(ref port, "", missingPixelsFilePath);
             if (_hndControl == IntPtr.Zero) {
                 throw new CameraException("Failed to connect to camera through autodetected serial port");
             }
@@ -697,10 +697,10 @@ namespace Jallavia.Hardware.InnoSpec {
         }
 
         private void InitStreaming() {
-            var x = new tstGBNetworkAdapter();
+            var networkAdapter = new tstGBNetworkAdapter();
             // Auto mode is given a zeroed adapter struct. The control handle must already be
             // connected.
-            _hndStream = NativeMethods.GBInitializeStreamingE(_hndControl, teGBStreamConModes.Auto, ref x);
+            _hndStream = NativeMethods.GBInitializeStreamingE(_hndControl, teGBStreamConModes.Auto, ref networkAdapter);
             if (_hndStream == IntPtr.Zero) {
                 throw new CameraException("Init streaming failed");
             }
@@ -724,22 +724,22 @@ namespace Jallavia.Hardware.InnoSpec {
         private Boolean PrepareSmileCorrection() {
             Int32 top = 0;
             Int32 height = 0;
-            var smErr = teGBError.GBErr_OK;
+            var error = teGBError.GBErr_OK;
             // Smile correction is enabled only when both the intercept and the first-order
             // coefficient are present and non-zero. A camera whose info read failed has an
             // all-zero _camInfo, so it gets no smile correction.
             var useSmileCorrection = _camInfo.SC_I.Valid != 0 && _camInfo.SC_I.Value != 0 && _camInfo.SC_C1.Valid != 0 && _camInfo.SC_C1.Value != 0;
 
             if (useSmileCorrection) {
-                smErr = NativeMethods.GBGetRegister(_hndControl, teGBReg.ROITop, ref top);
-                if (smErr == teGBError.GBErr_OK) {
-                    smErr = NativeMethods.GBGetRegister(_hndControl, teGBReg.ROIHeight, ref height);
+                error = NativeMethods.GBGetRegister(_hndControl, teGBReg.ROITop, ref top);
+                if (error == teGBError.GBErr_OK) {
+                    error = NativeMethods.GBGetRegister(_hndControl, teGBReg.ROIHeight, ref height);
                 }
             }
 
             // The width loss is the larger of the deltas at the first and the last ROI row. That
             // way the trimmed width covers the worst-shifted row.
-            if (useSmileCorrection && smErr == teGBError.GBErr_OK) {
+            if (useSmileCorrection && error == teGBError.GBErr_OK) {
                 _frameWidthScDelta = Math.Max(CalculateScDeltaAtPosition(top), CalculateScDeltaAtPosition(top + height));
                 return useSmileCorrection;
             }
@@ -843,9 +843,8 @@ namespace Jallavia.Hardware.InnoSpec {
         /// <summary>
         /// The value is handed to the library by reference.
         /// </summary>
-        internal void SetExposureTime(Double exposureMicroSeconds) {
-            var time = exposureMicroSeconds;
-            var error = NativeMethods.GBSetExposure(_hndControl, ref time);
+        internal void SetExposureTime(Double exposureMilliSeconds) {
+            var error = NativeMethods.GBSetExposure(_hndControl, ref exposureMilliSeconds);
             if (error != teGBError.GBErr_OK) {
                 throw new CameraException("Could not set exposure time" + error);
             }
