@@ -11,7 +11,7 @@ namespace Jallavia.Hardware.InnoSpec
   public class InnoSpecCamera : Camera
   {
     private readonly Wrapper _wrapper;
-    private string _wavelength;
+    private string _wavelengths;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="InnoSpecCamera"/> Camera.
@@ -52,7 +52,7 @@ namespace Jallavia.Hardware.InnoSpec
     public override string Wavelengths
     {
       // Null until Initialize has run.
-      get { return _wavelength; }
+      get { return _wavelengths; }
     }
 
     public override float MaxSignal
@@ -64,13 +64,13 @@ namespace Jallavia.Hardware.InnoSpec
     {
       // The property is 1000 times the wrapper's value; a wrapper value of 0.005 reads as 5.
       get { return (float)(_wrapper.GetExposureTime() * 1000d); }
-      set { _wrapper.SetExposureTime((value / 1000d)); }
+      set { _wrapper.SetExposureTime(value / 1000d); }
     }
 
     public int MaximumFrameRate
     {
       // Adding just under one before truncating rounds up: 29.2 gives 30, while 30.0 stays 30.
-      get { return ((int)(_wrapper.GetCameraFrameRate() + 0.999999f)); }
+      get { return (int)(_wrapper.GetCameraFrameRate() + 0.999999f); }
     }
 
     public override float Temperature
@@ -123,7 +123,7 @@ namespace Jallavia.Hardware.InnoSpec
       string missingPixelsFile = arguments.GetValue("MissingPixelsFilePath", (string)null);
       _wrapper.Init(missingPixelsFile);
       // Init must run first, and the list needs at least four coefficients.
-      var coeffs = _wrapper.WavelengthCoefficients!;
+      var coeffs = _wrapper.WavelengthCoefficients;
       float coefA = coeffs[0];
       float coefB = coeffs[1];
       float coefC = coeffs[2];
@@ -137,7 +137,7 @@ namespace Jallavia.Hardware.InnoSpec
         // decimal; e.g. A=900, B=2, C=D=0 gives "900.0;902.0;…".
         sb.Append($"{coefA + coefB * i + coefC * i* i + coefD * i* i* i:F1}");
       }
-      _wavelength = sb.ToString();
+      _wavelengths = sb.ToString();
     }
 
     /// <summary>
